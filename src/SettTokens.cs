@@ -79,3 +79,19 @@ internal class SkillDefInfo
         if (agile) keywordTokens = new string[] { "KEYWORD_AGILE" };
     }
 }
+
+internal static class SettTokens
+{
+    internal const string prefix = "SETT_";
+
+    internal static void AddTokens()
+    {
+        LanguageAPI.Add(prefix + "NAME", "Sett");
+        LanguageAPI.Add(prefix + "DESCRIPTION", "Sett stores the damage he takes as Grit and turns it into his punches.");
+        LanguageAPI.Add(prefix + "DEFAULT_SKIN_NAME", "Default");
+        LanguageAPI.Add(prefix + "SECONDARY_HAYMAKER_NAME", "Haymaker");
+        LanguageAPI.Add(prefix + "SECONDARY_HAYMAKER_DESCRIPTION", "Hold to gather power in your fist and let go to throw it. Spends all <style=cIsUtility>Grit</style>; with full Grit the punch burns brighter.");
+        LanguageAPI.Add(prefix + "SPECIAL_SHOWSTOPPER_NAME", "Show Stopper");
+        LanguageAPI.Add(prefix + "SPECIAL_SHOWSTOPPER_DESCRIPTION", "Grab the nearest enemy and leap forward with it.");
+    }
+}

@@ -26,6 +26,18 @@ namespace SettMod.States.Emotes
             base.OnEnter();
         }
     }
+    public class Joke : BaseEmote
+    {
+        public override void OnEnter()
+        {
+            animString = "Joke";
+            // No length is known for the Joke animation, so like Dance it runs until the player
+            // moves or jumps.
+            duration = float.MaxValue;
+            soundString = "SettJoke";
+            base.OnEnter();
+        }
+    }
     public class Laugh : BaseEmote
     {
         public override void OnEnter()
