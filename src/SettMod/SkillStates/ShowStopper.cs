@@ -64,7 +64,9 @@ namespace SettMod.SkillStates
         {
             base.FixedUpdate();
             if (!target) return;
-            characterMotor.rootMotion += leapDirection * (leapDistance / leapDuration * Time.fixedDeltaTime);
+            // The last step is cut at the leap's end, so the leap covers its distance and no more.
+            float step = Mathf.Min(fixedAge, leapDuration) - Mathf.Min(fixedAge - Time.fixedDeltaTime, leapDuration);
+            characterMotor.rootMotion += leapDirection * (leapDistance / leapDuration * step);
             if (indicator) indicator.SetClosing(1f - fixedAge / leapDuration);
             if (isAuthority && fixedAge >= leapDuration) outer.SetNextStateToMain();
         }
