@@ -63,14 +63,12 @@ namespace UnityEngine
         byte[] raw = new byte[0];
         Color32[] pixels;
         public readonly TextureFormat format;
-        public readonly bool mipChain;
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
             this.width = width;
             this.height = height;
             this.format = format;
-            this.mipChain = mipChain;
             pixels = new Color32[width * height];
         }
 
