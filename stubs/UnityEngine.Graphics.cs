@@ -40,8 +40,6 @@ namespace UnityEngine
         public void SetTexture(string property, Texture value) => properties[property] = value;
         public void SetColor(string property, Color value) => properties[property] = value;
         public void SetFloat(string property, float value) => properties[property] = value;
-        public Color GetColor(string property) => properties.TryGetValue(property, out var value) ? (Color)value : default;
-        public float GetFloat(string property) => properties.TryGetValue(property, out var value) ? (float)value : 0f;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }

@@ -22,7 +22,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => base.Equals(other);
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name;
 
         public static void Destroy(Object target) => Destroy(target, 0f);
         // Destruction waits for the end of the frame in which the delay runs out.
@@ -299,8 +298,6 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
         public Vector3 InverseTransformPoint(Vector3 point) => worldToLocalMatrix.MultiplyPoint3x4(point);
 
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public Transform Find(string path)
