@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
-using EntityStates;
 using R2API;
 using RoR2;
 using RoR2.UI;

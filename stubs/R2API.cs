@@ -51,7 +51,7 @@ namespace R2API.Networking
 {
     using R2API.Networking.Interfaces;
 
-    public enum NetworkDestination { Clients = 1, Server = 2 }
+    public enum NetworkDestination { Clients = 1 }
 
     public static class NetworkingAPI
     {

@@ -208,12 +208,7 @@ namespace RoR2
             public bool shouldActivate;
         }
 
-        public struct MeshReplacement
-        {
-            public Renderer renderer;
-            public Mesh mesh;
-        }
-
+        public struct MeshReplacement { }
         public struct MinionSkinReplacement { }
         public struct ProjectileGhostReplacement { }
 
