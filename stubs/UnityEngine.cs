@@ -82,10 +82,6 @@ namespace UnityEngine
                     var arrayCopy = (Array)array.Clone();
                     for (var i = 0; i < arrayCopy.Length; i++) arrayCopy.SetValue(Remap(arrayCopy.GetValue(i), map), i);
                     return arrayCopy;
-                case IList list when list.GetType().IsGenericType:
-                    var listCopy = (IList)Activator.CreateInstance(list.GetType());
-                    foreach (var item in list) listCopy.Add(Remap(item, map));
-                    return listCopy;
                 case ValueType _ when !value.GetType().IsPrimitive && !value.GetType().IsEnum:
                     foreach (var field in value.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                         field.SetValue(value, Remap(field.GetValue(value), map));

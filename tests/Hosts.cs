@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using Xunit;
 
 // The stand-in engine is one scene for the whole process, so tests run one at a time.
@@ -16,6 +15,4 @@ static class Hosts
         if (config != null) File.WriteAllText(Path.Combine(folder, "com.SettMod.Sett.cfg"), config);
         return new Host(folder, spriteNumbers);
     }
-
-    public static T Private<T>(object target, string field) => (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
 }

@@ -28,8 +28,8 @@ public class SkillTests
         SettGoldAura aura = Object.FindObjectsOfType<SettGoldAura>().Single();
         Transform hand = host.model.GetComponent<ChildLocator>().FindChild("R_Hand");
         Assert.Equal(hand.position, energy.transform.position);
-        Assert.Equal(0.5f, Hosts.Private<float>(energy, "charge"), 1);
-        Assert.Equal(0.5f * intensityPerCharge, Hosts.Private<float>(aura, "intensity"), 1);
+        Assert.Equal(0.5f, (float)Host.Field(energy, "charge"), 1);
+        Assert.Equal(0.5f * intensityPerCharge, (float)Host.Field(aura, "intensity"), 1);
         Assert.Equal(lightRange, aura.GetComponentInChildren<Light>().range);
 
         host.Run("release 2");
@@ -75,7 +75,7 @@ public class SkillTests
             host.Frames(30);
             Assert.Equal(6f, host.sett.transform.position.z, 1);
             Assert.Equal(host.model.GetComponent<ChildLocator>().FindChild("R_Hand").position, near.transform.position);
-            Assert.Equal(0.5f, Hosts.Private<float>(indicator, "closingFraction"), 1);
+            Assert.Equal(0.5f, (float)Host.Field(indicator, "closingFraction"), 1);
 
             host.Frames(31);
             Assert.IsType<Idle>(Weapon(host));
