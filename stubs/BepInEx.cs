@@ -63,11 +63,14 @@ namespace BepInEx.Configuration
             if (saveOnInit) Save();
         }
 
-        /// <summary>The value in the file, else the default, which is then written to the file.</summary>
+        /// <summary>The value in the file, else the default, which is then written to the file.
+        /// A value that can't be read is ignored with a warning, and the default stays.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             var entry = new ConfigEntry<T> { Value = defaultValue };
-            if (values.TryGetValue((section, key), out var text)) entry.Value = (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text);
+            if (values.TryGetValue((section, key), out var text))
+                try { entry.Value = (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text); }
+                catch (Exception) { Debug.LogWarning($"Config [{section}] {key}: can't read \"{text}\", keeping {defaultValue}"); }
             else values[(section, key)] = TypeDescriptor.GetConverter(typeof(T)).ConvertToInvariantString(defaultValue);
             bound.Add((section, key, description));
             Save();

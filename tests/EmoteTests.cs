@@ -87,11 +87,17 @@ public class EmoteTests
     [Fact]
     public void The_keys_are_read_from_the_config_file_at_start()
     {
-        using Host host = Hosts.Start(config: "[Emotes]\nTaunt = T\n");
+        using Host host = Hosts.Start(config: "[Emotes]\nTaunt = T\nJoke = Banana\n");
         Press(host, "Alpha1");
         Assert.IsType<SettMain>(Body(host));
         Press(host, "T");
         Assert.IsType<Taunt>(Body(host));
+        host.Run("move 0 1");
+        host.Frames(1);
+        host.Run("move 0 0");
+        // A value that can't be read leaves the key at its default.
+        Press(host, "Alpha2");
+        Assert.IsType<Joke>(Body(host));
         string written = File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, "com.SettMod.Sett.cfg"));
         Assert.Contains("Taunt = T", written);
         Assert.Contains("Dance = Alpha4", written);
