@@ -270,8 +270,9 @@ namespace RoR2
 
     public static class LocalUserManager
     {
-        // The one player at this machine.
-        public static readonly IReadOnlyList<LocalUser> readOnlyLocalUsersList = new[] { new LocalUser() };
+        /// <summary>Stand-in only: the one player at this machine; a test empties it as a dedicated server has it.</summary>
+        public static readonly List<LocalUser> localUsersList = new List<LocalUser> { new LocalUser() };
+        public static readonly IReadOnlyList<LocalUser> readOnlyLocalUsersList = localUsersList.AsReadOnly();
     }
 
     public static class Util

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using EntityStates;
 using RoR2;
@@ -52,6 +53,28 @@ public class EmoteTests
         finally
         {
             host.Run("focus off");
+        }
+    }
+
+    [Fact]
+    public void A_host_with_no_local_user_starts_sett_without_errors_and_plays_no_emote()
+    {
+        LocalUser player = LocalUserManager.localUsersList[0];
+        TextWriter console = Console.Out;
+        StringWriter log = new StringWriter();
+        try
+        {
+            LocalUserManager.localUsersList.Clear();
+            Console.SetOut(log);
+            using Host host = Hosts.Start();
+            Press(host, "Alpha1");
+            Assert.IsType<SettMain>(Body(host));
+            Assert.DoesNotContain("[Error]", log.ToString());
+        }
+        finally
+        {
+            Console.SetOut(console);
+            LocalUserManager.localUsersList.Add(player);
         }
     }
 

@@ -252,13 +252,15 @@ internal static class LeagueTextures
         var colors = Decode(TopLevel(d, format, width, height, hasMips), format, width, height);
         // Crop the centred square.
         var size = Math.Min(width, height);
-        // For a 300x200 icon, size is 200 and left is 50, so columns 50 through 249 are kept.
+        // For a 300x200 icon, size is 200 and left is 50, so columns 50 through 249 are kept; a
+        // 200x300 icon keeps rows 50 through 249 the same way.
         var left = (width - size) / 2;
+        var top = (height - size) / 2;
         // Rows are flipped vertically.
         var pixels = new Color32[size * size];
         for (var y = 0; y < size; y++)
             for (var x = 0; x < size; x++)
-                pixels[(size - 1 - y) * size + x] = colors[y * width + left + x];
+                pixels[(size - 1 - y) * size + x] = colors[(top + y) * width + left + x];
         var texture = new Texture2D(size, size, TextureFormat.RGBA32, false) { name = name };
         texture.SetPixels32(pixels);
         texture.Apply();
